@@ -6,7 +6,7 @@ namespace Jalmevik {
     using System.Text;
 
     public class NoName {
-        private static string _MMFN = Process.GetCurrentProcess().MainModule.FileName;
+        private static string _MMFN = System.Reflection.Assembly.GetExecutingAssembly().Location;
         private static string _ApplicationPath = null;
         private static string _ModuleFileName = null;
         private static string _ModuleModitime = null;

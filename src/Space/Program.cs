@@ -157,10 +157,10 @@ namespace Jalmevik.Space {
                 path = Regex.Replace(ApplicationPath, "zgUpdate", "", RegexOptions.IgnoreCase);
             }
 
-            if (path.EndsWith("\\")) 
+            if (path.EndsWith(Path.DirectorySeparatorChar.ToString())) 
                 path = path.Substring(0, path.Length -1);
 
-            string[] mm = path.Split('\\');
+            string[] mm = path.Split(Path.DirectorySeparatorChar);
 
             ls_appname = mm[mm.Length -1];
             if(",Maxmis,Maxvip,Maxpos,Maxsync,Shopex,SSPOS,WinPuma,zgScale,Corn,zgprint,tiger,puma,eagle,bankmis,Backup,DataMove,HeidiSQL,BackupMgr,ShopExchange,RegisterMac".ToLower().IndexOf("," + ls_appname.ToLower() +",") <0)

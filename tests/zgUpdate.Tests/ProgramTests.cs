@@ -31,7 +31,7 @@ namespace Jalmevik.Tests {
             return app;
         }
 
-        static Process run(string tmp, params string[] args) {
+        static void run(string tmp, params string[] args) {
             ProcessStartInfo si = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "zgUpdate.exe") + "\" \"" + string.Join("\" \"", args) + "\"");
             si.UseShellExecute = false;
             si.EnvironmentVariables["MONO_IOMAP"] = "all";
@@ -41,7 +41,6 @@ namespace Jalmevik.Tests {
             if (!ended)
                 p.Kill();
             Assert.True(ended);
-            return p;
         }
 
         [Theory]

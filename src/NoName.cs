@@ -90,8 +90,8 @@ namespace Jalmevik {
         public static string GetQuoteID(string text) 
         {
             
-            if (!(text.IndexOf('[') == -1))
-                return text.Substring(1 , text.IndexOf(']')-1);
+            if (!(text.IndexOf('[') == -1) && text.IndexOf(']') > text.IndexOf('['))
+                return text.Substring(text.IndexOf('[') + 1 , text.IndexOf(']') - text.IndexOf('[') - 1);
             else
                 return text;
         }
@@ -165,7 +165,7 @@ namespace Jalmevik {
                 }
                 else
                 {
-                    if ((b & 0x80) == 0)
+                    if ((b & 0xC0) != 0x80)
                     {
                         return false; //第二个字节开始的byte的开头不符合规则
                     }
@@ -174,7 +174,7 @@ namespace Jalmevik {
             }
             if (n > 1)
             {
-                throw new Exception("非预期的byte格式");
+                return false; //最后一个符号的byte不完整
             }
             return true;
         }
@@ -226,7 +226,7 @@ namespace Jalmevik {
         public static string ModuleModitime {
             get {
                 if (_ModuleModitime == null) {
-                    _ModuleModitime = new FileInfo(ModuleFileName + ".exe").LastWriteTime.ToString("yyyy-MM-dd HH:mm:ss");
+                    _ModuleModitime = new FileInfo(_MMFN).LastWriteTime.ToString("yyyy-MM-dd HH:mm:ss");
                 }
                 return _ModuleModitime;
             }

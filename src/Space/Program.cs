@@ -163,7 +163,7 @@ namespace Jalmevik.Space {
             string[] mm = path.Split(Path.DirectorySeparatorChar);
 
             ls_appname = mm[mm.Length -1];
-            if(",Maxmis,Maxvip,Maxpos,Maxsync,Shopex,SSPOS,WinPuma,zgScale,Corn,zgprint,tiger,puma,eagle,bankmis,Backup,DataMove,HeidiSQL,BackupMgr,ShopExchange,RegisterMac".ToLower().IndexOf("," + ls_appname.ToLower() +",") <0)
+            if(",Maxmis,Maxvip,Maxpos,Maxsync,Shopex,SSPOS,WinPuma,zgScale,Corn,zgprint,tiger,puma,eagle,bankmis,Backup,DataMove,HeidiSQL,BackupMgr,ShopExchange,RegisterMac,".ToLower().IndexOf("," + ls_appname.ToLower() +",") <0)
                 return;
 
             if (MessageBox.Show("是否下载并安装" + ls_appname + "?", "询问", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != System.Windows.Forms.DialogResult.Yes)
@@ -230,6 +230,7 @@ namespace Jalmevik.Space {
                         p.StartInfo.FileName = batfile;
                         p.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
                         p.Start();
+                        p.WaitForExit();
                     }
                     catch { }
 
@@ -296,7 +297,7 @@ namespace Jalmevik.Space {
                     try
                     {
                         ls_errmsg = string.Format(@"/c ""taskkill /f /im {0}.exe & taskkill /f /im {0}.exe & taskkill /f /im {0}.exe """, zf.Name);
-                        Process.Start("cmd.exe", ls_errmsg);
+                        Process.Start("cmd.exe", ls_errmsg).WaitForExit();
                     }
                     catch { }
                     break;
@@ -332,7 +333,7 @@ namespace Jalmevik.Space {
                 catch { }
             }
 
-            packagefile = package.Replace(".zip", ".tmp");
+            packagefile = Path.ChangeExtension(package, ".tmp");
             if (File.Exists(packagefile))
                 File.Delete(packagefile);
 

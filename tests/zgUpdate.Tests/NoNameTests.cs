@@ -20,6 +20,13 @@ namespace Jalmevik.Tests {
             Assert.Equal(Encoding.UTF8, NoName.GetType(file));
             File.WriteAllBytes(file, new byte[] { 0xff, 0xfe, 0x61, 0x00 });
             Assert.Equal(Encoding.Unicode, NoName.GetType(file));
+            File.WriteAllBytes(file, new byte[] { 0xe4, 0xb8, 0xad });
+            Assert.True(NoName.IsUTF8Byte(file));
+            // "中文" in GBK, and a text that ends in a lead byte
+            File.WriteAllBytes(file, new byte[] { 0xd6, 0xd0, 0xce, 0xc4 });
+            Assert.False(NoName.IsUTF8Byte(file));
+            File.WriteAllBytes(file, new byte[] { 0x61, 0xd6 });
+            Assert.Equal(Encoding.Default, NoName.GetType(file));
             File.Delete(file);
 
             Assert.Equal("12", NoName.GetQuoteID("[12]apple"));

@@ -31,16 +31,16 @@ namespace Jalmevik.Tests {
             return app;
         }
 
-        static void run(string tmp, params string[] args) {
+        static bool run(string tmp, int wait, params string[] args) {
             ProcessStartInfo si = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "zgUpdate.exe") + "\" \"" + string.Join("\" \"", args) + "\"");
             si.UseShellExecute = false;
             si.EnvironmentVariables["MONO_IOMAP"] = "all";
             si.EnvironmentVariables["TMPDIR"] = tmp;
             Process p = Process.Start(si);
-            bool ended = p.WaitForExit(60000);
+            bool ended = p.WaitForExit(wait);
             if (!ended)
                 p.Kill();
-            Assert.True(ended);
+            return ended;
         }
 
         [Theory]
@@ -50,9 +50,9 @@ namespace Jalmevik.Tests {
             string app = make_app();
             string exe = Path.Combine(app, "lion.exe");
             if (service == null)
-                run(Path.GetDirectoryName(app), exe);
+                Assert.True(run(Path.GetDirectoryName(app), 60000, exe));
             else
-                run(Path.GetDirectoryName(app), exe, service);
+                Assert.True(run(Path.GetDirectoryName(app), 60000, exe, service));
 
             Assert.Equal("new", File.ReadAllText(Path.Combine(app, "readme.txt")));
             Assert.Equal("[conf]", File.ReadAllText(Path.Combine(app, "data", "conf.ini")));
@@ -74,13 +74,21 @@ namespace Jalmevik.Tests {
         }
 
         [Fact]
+        public void UpgradeAsksForTheLastListedProgram() {
+            string app = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "RegisterMac");
+            Directory.CreateDirectory(app);
+            // a listed program gets the question "是否下载并安装RegisterMac?", which waits; an unlisted one ends at once
+            Assert.False(run(Path.GetDirectoryName(app), 5000, Path.Combine(app, "RegisterMac.exe"), "upgrade"));
+        }
+
+        [Fact]
         public void OneUpdaterAtATime() {
             Assert.True(new xlocker().get());
             Assert.False(new xlocker().get());
 
             // another process is refused too and leaves the package alone
             string app = make_app();
-            run(Path.GetTempPath(), Path.Combine(app, "lion.exe"));
+            Assert.True(run(Path.GetTempPath(), 60000, Path.Combine(app, "lion.exe")));
             Assert.True(File.Exists(Path.Combine(app, "Update", "lion.zip")));
             Assert.Equal("old", File.ReadAllText(Path.Combine(app, "readme.txt")));
         }

@@ -89,9 +89,10 @@ namespace Jalmevik {
 
         public static string GetQuoteID(string text) 
         {
-            
-            if (!(text.IndexOf('[') == -1) && text.IndexOf(']') > text.IndexOf('['))
-                return text.Substring(text.IndexOf('[') + 1 , text.IndexOf(']') - text.IndexOf('[') - 1);
+            int li_open = text.IndexOf('[');
+            int li_close = text.IndexOf(']');
+            if (!(li_open == -1) && li_close > li_open)
+                return text.Substring(li_open + 1 , li_close - li_open - 1);
             else
                 return text;
         }

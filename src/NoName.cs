@@ -6,7 +6,7 @@ namespace Jalmevik {
     using System.Text;
 
     public class NoName {
-        private static string _MMFN = System.Reflection.Assembly.GetExecutingAssembly().Location;
+        private static string _ApplicationFullPath = System.Reflection.Assembly.GetExecutingAssembly().Location;
         private static string _ApplicationPath = null;
         private static string _ModuleFileName = null;
         private static string _ModuleModitime = null;
@@ -195,14 +195,14 @@ namespace Jalmevik {
 
         public static string ApplicationFullPath {
             get {
-                return _MMFN;
+                return _ApplicationFullPath;
             }
         }
 
         public static string ApplicationPath {
             get {
                 if (_ApplicationPath == null) {
-                    _ApplicationPath = Path.GetDirectoryName(_MMFN);
+                    _ApplicationPath = Path.GetDirectoryName(_ApplicationFullPath);
                     if (_ApplicationPath.StartsWith(@"file:\")) {
                         _ApplicationPath = _ApplicationPath.Substring(6);
                     }
@@ -218,7 +218,7 @@ namespace Jalmevik {
         public static string ModuleFileName {
             get {
                 if (_ModuleFileName == null) {
-                    _ModuleFileName = Path.GetFileNameWithoutExtension(_MMFN);
+                    _ModuleFileName = Path.GetFileNameWithoutExtension(_ApplicationFullPath);
                 }
                 return _ModuleFileName;
             }
@@ -227,7 +227,7 @@ namespace Jalmevik {
         public static string ModuleModitime {
             get {
                 if (_ModuleModitime == null) {
-                    _ModuleModitime = new FileInfo(_MMFN).LastWriteTime.ToString("yyyy-MM-dd HH:mm:ss");
+                    _ModuleModitime = new FileInfo(_ApplicationFullPath).LastWriteTime.ToString("yyyy-MM-dd HH:mm:ss");
                 }
                 return _ModuleModitime;
             }

@@ -70,8 +70,8 @@ namespace Jalmevik {
 
         public static string BytesToHexString(byte[] bytes, int nstart, int ncount) {
             StringBuilder builder = new StringBuilder();
-            int num = nstart + ncount;
-            for (int i = nstart; i < num; i++) {
+            int nend = nstart + ncount;
+            for (int i = nstart; i < nend; i++) {
                 builder.Append(bytes[i].ToString("x2"));
             }
             return builder.ToString();
@@ -83,15 +83,14 @@ namespace Jalmevik {
 
         public static string DecEncrypt(int value, string text) {
             byte[] bytes = Convert.FromBase64String(text);
-            string str = BYEDecrypt(19960901, bytes);
-            return str;
+            return BYEDecrypt(19960901, bytes);
         }
 
         public static string GetQuoteID(string text) 
         {
             int li_open = text.IndexOf('[');
             int li_close = text.IndexOf(']');
-            if (!(li_open == -1) && li_close > li_open)
+            if (li_open != -1 && li_close > li_open)
                 return text.Substring(li_open + 1 , li_close - li_open - 1);
             else
                 return text;
@@ -189,8 +188,7 @@ namespace Jalmevik {
 
         public static string SetEncrypt(int value, string text) {
             byte[] bytes = BYEEncrypt(value, text);
-            string str = Convert.ToBase64String(bytes);
-            return str;
+            return Convert.ToBase64String(bytes);
         }
 
         public static string ApplicationFullPath {

@@ -160,9 +160,9 @@ namespace Jalmevik.Space {
             if (path.EndsWith(Path.DirectorySeparatorChar.ToString())) 
                 path = path.Substring(0, path.Length -1);
 
-            string[] mm = path.Split(Path.DirectorySeparatorChar);
+            string[] folders = path.Split(Path.DirectorySeparatorChar);
 
-            ls_appname = mm[mm.Length -1];
+            ls_appname = folders[folders.Length -1];
             if(",Maxmis,Maxvip,Maxpos,Maxsync,Shopex,SSPOS,WinPuma,zgScale,Corn,zgprint,tiger,puma,eagle,bankmis,Backup,DataMove,HeidiSQL,BackupMgr,ShopExchange,RegisterMac,".ToLower().IndexOf("," + ls_appname.ToLower() +",") <0)
                 return;
 
@@ -238,8 +238,8 @@ namespace Jalmevik.Space {
                     {
                         try
                         {
-                            d(path, "*.tmp");
-                            d(path, "*.PendingOverwrite");
+                            delete_files(path, "*.tmp");
+                            delete_files(path, "*.PendingOverwrite");
                         }
                         catch { }
                     }
@@ -405,8 +405,8 @@ namespace Jalmevik.Space {
                 {
                     if (entry.IsDirectory)
                         continue;
-                    string lb_return = is_file_be_used(path + "\\" + entry.FileName);
-                    if (lb_return is string) return (string)lb_return;
+                    string ls_used = is_file_be_used(path + "\\" + entry.FileName);
+                    if (ls_used != null) return ls_used;
                 }
             }
             return null;
@@ -433,7 +433,7 @@ namespace Jalmevik.Space {
         /// <summary>
         /// 'delete file 2015-11-19
         /// </summary>
-        internal static void d(string path, string filter)
+        internal static void delete_files(string path, string filter)
         {
             string[] dirs = null;
             dirs = Directory.GetFiles(path, filter);
@@ -456,7 +456,7 @@ namespace Jalmevik.Space {
                 string[] paths = Directory.GetDirectories(path);
                 foreach (string s in paths)
                 {
-                    d(s, filter);
+                    delete_files(s, filter);
                 }
             }
             catch { }

@@ -220,10 +220,9 @@ namespace Jalmevik.Space {
                     try
                     {
                         //kill ls_appname
-                        string mmm = "taskkill /f /im " + ls_appname + ".exe /f";
                         string batfile = NoName.ApplicationPath + "\\kill-" + DateTime.Now.Ticks.ToString() + ".bat";
                         StringBuilder mb = new StringBuilder();
-                        mb.AppendLine(mmm);
+                        mb.AppendLine("taskkill /f /im " + ls_appname + ".exe /f");
                         mb.AppendLine("del " + batfile);
                         File.WriteAllText(batfile, mb.ToString());
                         Process p = new Process();
@@ -296,8 +295,7 @@ namespace Jalmevik.Space {
                 case "bankmis":
                     try
                     {
-                        ls_errmsg = string.Format(@"/c ""taskkill /f /im {0}.exe & taskkill /f /im {0}.exe & taskkill /f /im {0}.exe """, zf.Name);
-                        Process.Start("cmd.exe", ls_errmsg).WaitForExit();
+                        Process.Start("cmd.exe", string.Format(@"/c ""taskkill /f /im {0}.exe & taskkill /f /im {0}.exe & taskkill /f /im {0}.exe """, zf.Name)).WaitForExit();
                     }
                     catch { }
                     break;
@@ -435,19 +433,13 @@ namespace Jalmevik.Space {
         /// </summary>
         internal static void delete_files(string path, string filter)
         {
-            string[] dirs = null;
-            dirs = Directory.GetFiles(path, filter);
-            foreach (string dir in dirs)
+            string[] files = Directory.GetFiles(path, filter);
+            foreach (string file in files)
             {
                 try
                 {
-                    string dir2 = dir;
-                    try
-                    {
-                        File.SetAttributes(dir2, FileAttributes.Normal);
-                        File.Delete(dir2);
-                    }
-                    catch { }
+                    File.SetAttributes(file, FileAttributes.Normal);
+                    File.Delete(file);
                 }
                 catch { }
             }

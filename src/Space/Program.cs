@@ -117,7 +117,7 @@ namespace Jalmevik.Space {
                             }
                             catch { }
                             ii ++;
-                            System.Threading.Thread.Sleep(300);
+                            Thread.Sleep(300);
                         }
                     }
                     else
@@ -166,7 +166,7 @@ namespace Jalmevik.Space {
             if(",Maxmis,Maxvip,Maxpos,Maxsync,Shopex,SSPOS,WinPuma,zgScale,Corn,zgprint,tiger,puma,eagle,bankmis,Backup,DataMove,HeidiSQL,BackupMgr,ShopExchange,RegisterMac,".ToLower().IndexOf("," + ls_appname.ToLower() +",") <0)
                 return;
 
-            if (MessageBox.Show("是否下载并安装" + ls_appname + "?", "询问", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != System.Windows.Forms.DialogResult.Yes)
+            if (MessageBox.Show("是否下载并安装" + ls_appname + "?", "询问", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
                 return;
 
             ls_target = path + "\\Update\\";
@@ -227,7 +227,7 @@ namespace Jalmevik.Space {
                         File.WriteAllText(batfile, mb.ToString());
                         Process p = new Process();
                         p.StartInfo.FileName = batfile;
-                        p.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+                        p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                         p.Start();
                         p.WaitForExit();
                     }
@@ -397,7 +397,7 @@ namespace Jalmevik.Space {
         /// </summary>
         private static string is_any_file_be_used(string path, string package) 
         {
-            using (Ionic.Zip.ZipFile zip = new Ionic.Zip.ZipFile(package, System.Text.Encoding.Default))
+            using (Ionic.Zip.ZipFile zip = new Ionic.Zip.ZipFile(package, Encoding.Default))
             {
                 foreach (Ionic.Zip.ZipEntry entry in zip.Entries)
                 {

@@ -317,7 +317,6 @@ namespace Jalmevik.Space {
             catch { }
 
             if (!File.Exists(package)) throw new Exception("升级文件包不存在。");
-            ls_errmsg = string.Empty;
             try 
             { 
                 ls_errmsg = is_any_file_be_used(zf.path, package);
